@@ -194,6 +194,43 @@ namespace MT2StartPicker
             }
         }
 
+        // 读选氏族界面上现在的选择, 变了就重建选项 / reads the setup screen's choice and rebuilds the slots when it changed
+        private void RefreshContext(bool force)
+        {
+            try
+            {
+                RunSetupScreen screen = AGM.GetScreenManager().GetScreen(ScreenName.RunSetup) as RunSetupScreen;
+                if (screen == null)
+                {
+                    return;
+                }
+                // A side left random is null, and Context turns its id into Any.
+                ClassData main = screen.GetMainClass();
+                ClassData sub = screen.GetSubClass();
+                int champion = screen.GetMainChampionIndex();
+                Context next = new Context(main?.GetID(), champion, sub?.GetID());
+                if (!force && next.Key == ctx.Key)
+                {
+                    return;
+                }
+                // Built before anything is set, so a failure leaves the panel as it was.
+                List<Slot> built = Picks.BuildSlots(SM, main, champion, sub);
+                string random = T("随机", "Random");
+                string champ = main == null ? "" : " · " + Text.Clean(Text.Safe(() => main.GetChampionCard(champion).GetName()));
+                string title = (main == null ? random : Text.Clean(Text.Safe(main.GetTitle))) + champ
+                    + "  +  " + (sub == null ? random : Text.Clean(Text.Safe(sub.GetTitle)));
+                ctx = next;
+                ctxMain = main;
+                slots = built;
+                section = Mathf.Clamp(section, 0, Mathf.Max(0, slots.Count - 1));
+                ctxTitle = title;
+            }
+            catch (Exception e)
+            {
+                Logger.LogWarning("setup screen: " + e.Message);
+            }
+        }
+
         private List<string> Current(Slot s)
         {
             List<string> list = Picks.For(ctx.ScopeKey(s.scope), s.key).ToList();
