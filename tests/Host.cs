@@ -18,7 +18,7 @@ namespace MT2StartPicker.Tests
         internal static Plugin plugin;
         /// <summary>What the plug-in read from the picks file made before it loaded.</summary>
         internal static string[] readAtLoad;
-        internal readonly AllGameManagers game;
+        internal AllGameManagers game;
         internal SaveManager SM => game.GetSaveManager();
 
         protected Host()
