@@ -292,7 +292,7 @@ public class RelicDraftRewardData : GrantableRewardData
 {
     private RelicPool draftPool;
     private RunState.ClassType classType;
-    private bool ignoreClassFilter;
+    private bool ignoreClassFilter = false;
     private uint draftOptionsCount;
 
     internal RelicDraftRewardData(string name, RelicPool pool, RunState.ClassType classType, uint options)
