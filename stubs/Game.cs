@@ -315,13 +315,17 @@ public class RelicDraftRewardData : GrantableRewardData
     {
         var recent = new List<string>();
         var pool = new List<CollectableRelicData>();
-        if (ignoreClassFilter) pool.AddRange(RelicPoolHelper.GetAllRelics(draftPool, saveManager, recent));
-        if (!ignoreClassFilter && classType.HasFlag(RunState.ClassType.MainClass) && saveManager.GetMainClass() != null)
-            pool.AddRange(RelicPoolHelper.GetNonStartingRelicsForClass(draftPool, saveManager, saveManager.GetMainClass(), recent));
-        if (!ignoreClassFilter && classType.HasFlag(RunState.ClassType.SubClass) && saveManager.GetSubClass() != null)
-            pool.AddRange(RelicPoolHelper.GetNonStartingRelicsForClass(draftPool, saveManager, saveManager.GetSubClass(), recent));
-        if (!ignoreClassFilter && classType.HasFlag(RunState.ClassType.ClanLess))
-            pool.AddRange(RelicPoolHelper.GetNonClassRelics(draftPool, saveManager, recent));
+        if (ignoreClassFilter)
+            pool.AddRange(RelicPoolHelper.GetAllRelics(draftPool, saveManager, recent));
+        else
+        {
+            if (classType.HasFlag(RunState.ClassType.MainClass))
+                pool.AddRange(RelicPoolHelper.GetNonStartingRelicsForClass(draftPool, saveManager, saveManager.GetMainClass(), recent));
+            if (classType.HasFlag(RunState.ClassType.SubClass))
+                pool.AddRange(RelicPoolHelper.GetNonStartingRelicsForClass(draftPool, saveManager, saveManager.GetSubClass(), recent));
+            if (classType.HasFlag(RunState.ClassType.ClanLess))
+                pool.AddRange(RelicPoolHelper.GetNonClassRelics(draftPool, saveManager, recent));
+        }
         outList.AddRange(pool.Distinct().Where(r => !saveManager.GetHasRelic(r) && !saveManager.IsRelicReserved(r.GetID()))
             .OrderBy(_ => GameWorld.Random.Next()).Take((int)draftOptionsCount));
     }
