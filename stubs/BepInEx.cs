@@ -55,23 +55,20 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<string, object> entries = new Dictionary<string, object>();
-        public string ConfigFilePath { get; }
-        public ConfigFile(string configPath) { ConfigFilePath = configPath; }
+        public ConfigFile(string configPath) { }
 
         /// <summary>The entry for section and key, made with the default the first time.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             string id = section + "." + key;
-            if (!entries.TryGetValue(id, out var e)) entries[id] = e = new ConfigEntry<T>(defaultValue, description);
+            if (!entries.TryGetValue(id, out var e)) entries[id] = e = new ConfigEntry<T>(defaultValue);
             return (ConfigEntry<T>)e;
         }
     }
 
     public class ConfigEntry<T>
     {
-        internal ConfigEntry(T defaultValue, string description) { DefaultValue = Value = defaultValue; Description = description; }
-        public T DefaultValue { get; }
-        public string Description { get; }
+        internal ConfigEntry(T defaultValue) { Value = defaultValue; }
         public T Value { get; set; }
     }
 
