@@ -184,11 +184,11 @@ namespace MT2StartPicker
                         if (tree == null) continue;
                         CardUpgradeData next = null;
                         bool hasNext = false, maxed = false;
-                        // The first owned upgrade that belongs to this tree decides the result:
-                        // either its next step, or the tree is maxed.
+                        // Owned steps of this tree follow each other, so the last one decides the
+                        // result: either its next step, or the tree is maxed.
                         foreach (CardUpgradeState state in owned)
                         {
-                            if (tree.GetNextUpgradeIfHasUpgrade(state, ref next)) { hasNext = true; break; }
+                            if (tree.GetNextUpgradeIfHasUpgrade(state, ref next)) { hasNext = true; continue; }
                             if (tree.UpgradeIsMaxedOut(state)) { maxed = true; break; }
                         }
                         // If none of the champion's upgrades belong to this tree, its first step

@@ -68,13 +68,14 @@ namespace MT2StartPicker.Tests
             var tree = SM.GetMainClass().GetUpgradeTree(0);
             Assert.Equal(new[] { "cinder_knight_fury1", "cinder_knight_ward1" }, tree.GetRandomChoices(champion).Select(u => u.GetID()));
 
-            foreach (var id in new[] { "cinder_knight_ward1", "cinder_knight_fury3" })
+            // Each step taken stays on the champion, so a path's last owned step decides.
+            foreach (var id in new[] { "cinder_knight_ward1", "cinder_knight_ward2", "cinder_knight_fury1", "cinder_knight_fury2", "cinder_knight_fury3" })
             {
                 var upgrade = new CardUpgradeState();
                 upgrade.Setup(SM.GetAllGameData().GetAllCardUpgradeData().Single(u => u.GetID() == id), false, false);
                 champion.ApplyPermanentUpgrade(upgrade, SM, true, null);
             }
-            Assert.Equal(new[] { "cinder_knight_ward2", "cinder_knight_blaze1" }, tree.GetRandomChoices(champion).Select(u => u.GetID()));
+            Assert.Equal(new[] { "cinder_knight_ward3", "cinder_knight_blaze1" }, tree.GetRandomChoices(champion).Select(u => u.GetID()));
         }
 
         [Fact]
