@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
 
 namespace MT2StartPicker
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 
 namespace MT2StartPicker
 {

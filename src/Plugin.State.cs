@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
 
 namespace MT2StartPicker
 {

@@ -10,7 +10,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using TMPro;
 
 namespace MT2StartPicker
 {
