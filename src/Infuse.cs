@@ -87,14 +87,14 @@ namespace MT2StartPicker
             // First choice is the starter upgrade of a Wurmkin class that carries the Corrupt trait.
             foreach (ClassData cls in all.GetAllClassDatas())
             {
-                CardUpgradeData block = null;
+                CardUpgradeData starter = null;
                 // A class whose starter upgrade throws is treated as having none.
-                try { block = cls != null && cls.IsWurmkin ? cls.GetStarterCardUpgrade() : null; } catch { }
-                if (block == null) continue;
+                try { starter = cls != null && cls.IsWurmkin ? cls.GetStarterCardUpgrade() : null; } catch { }
+                if (starter == null) continue;
                 // A null trait list counts as empty, so that class is skipped.
-                bool isInfusion = (block.GetTraitDataUpgrades() ?? new List<CardTraitData>())
-                                   .Any(t => t.GetTraitStateName() == "CardTraitCorruptState");
-                if (isInfusion) return upgrade = block;
+                bool isInfusion = (starter.GetTraitDataUpgrades() ?? new List<CardTraitData>())
+                                   .Any(t => t.GetTraitStateName() == nameof(CardTraitCorruptState));
+                if (isInfusion) return upgrade = starter;
             }
             // Otherwise look the upgrade up by name.
             return upgrade = all.GetAllCardUpgradeData()
