@@ -107,7 +107,7 @@ namespace MT2StartPicker
             DontDestroyOnLoad(runner);
             runner.hideFlags = HideFlags.HideAndDontSave;
             runner.AddComponent<Runner>().owner = this;
-            Logger.LogInfo("MT2 Start Picker loaded. Press " + toggleKey.Value.ToString() + " on the run setup screen.");
+            Logger.LogInfo("MT2 Start Picker loaded. Press " + toggleKey.Value + " on the run setup screen.");
         }
 
         internal static bool IsZh
@@ -495,7 +495,7 @@ namespace MT2StartPicker
             Slot slot = CurrentSlot;
             // The signature changes with the clan context or the selected section, and any change
             // rebuilds all card objects.
-            string sig = ctx.Key + "|" + section.ToString();
+            string sig = ctx.Key + "|" + section;
             if (sig != cardsSig)
             {
                 // All art is preloaded only when the context changes or after a close, not when
@@ -557,7 +557,7 @@ namespace MT2StartPicker
                     continue;
                 }
                 CardUI ui = Instantiate(prefab, cardRoot, false);
-                ui.name = "StartPickerCard" + i.ToString();
+                ui.name = "StartPickerCard" + i;
                 ui.gameObject.SetActive(true);
                 RectTransform rt = (RectTransform)ui.transform;
                 // A fresh instance can report a zero rect before layout; only a real size replaces
@@ -987,8 +987,8 @@ namespace MT2StartPicker
             {
                 return;
             }
-            // x 334 is SideW plus Gap. The width takes off the side nav, gap and padding.
-            Rect content = new Rect(334f, 68f, W - SideW - Gap - Pad, H - TopH - 20f);
+            // The width takes off the side nav, gap and padding.
+            Rect content = new Rect(SideW + Gap, 68f, W - SideW - Gap - Pad, H - TopH - 20f);
             string hint = current.kind == SlotKind.Artifact
                 ? T(string.Format("点神器选中（最多 {0} 个，就是开局二选一的选项），再点一次取消。鼠标停在神器上看大图和说明。", current.picks),
                     string.Format("Click to pick (up to {0}: the starting draft options), click again to un-pick. Hover for details.", current.picks))
