@@ -1,3 +1,4 @@
+using System.Linq;
 using TMPro;
 using UnityEngine;
 
@@ -141,7 +142,7 @@ namespace MT2StartPicker
             {
                 if (t == null || t.font == null || string.IsNullOrEmpty(t.text)) continue;
                 // Characters in the CJK Unified Ideographs range mark a font able to show Chinese.
-                var cjk = System.Linq.Enumerable.Any(t.text, ch => ch >= 0x4E00 && ch <= 0x9FFF);
+                var cjk = t.text.Any(ch => ch >= 0x4E00 && ch <= 0x9FFF);
                 // The first usable font is kept until a CJK one is found, which then wins.
                 if (font == null || cjk)
                 {
