@@ -21,7 +21,7 @@ namespace MT2StartPicker
         internal List<Slot> Slots { get { return slots; } }
 
         /// <summary>
-        /// Same instance Tick refreshes every 0.3 s; null before the first refresh.
+        /// Same instance Tick refreshes every 0.3 s; the default Context before the first refresh.
         /// </summary>
         internal Context CurrentContext { get { return ctx; } }
     }
